@@ -8,14 +8,14 @@ namespace SelteNor;
 /// <summary>Ein randloses Dialogfenster in der dunklen Optik des Programms: blau auf schwarz.</summary>
 internal sealed class LanvedorDialog : Form
 {
-    private static readonly Color Hg = Color.FromArgb(7, 13, 22);
-    private static readonly Color Flaeche = Color.FromArgb(12, 22, 36);
-    private static readonly Color Flaeche2 = Color.FromArgb(19, 34, 58);
-    private static readonly Color Linie = Color.FromArgb(31, 53, 84);
-    private static readonly Color Text1 = Color.FromArgb(232, 241, 255);
-    private static readonly Color Text2 = Color.FromArgb(143, 166, 196);
-    private static readonly Color Haupt = Color.FromArgb(30, 127, 214);
-    private static readonly Color Gefahr = Color.FromArgb(255, 77, 109);
+    internal static readonly Color Hg = Color.FromArgb(7, 13, 22);
+    internal static readonly Color Flaeche = Color.FromArgb(12, 22, 36);
+    internal static readonly Color Flaeche2 = Color.FromArgb(19, 34, 58);
+    internal static readonly Color Linie = Color.FromArgb(31, 53, 84);
+    internal static readonly Color Text1 = Color.FromArgb(232, 241, 255);
+    internal static readonly Color Text2 = Color.FromArgb(143, 166, 196);
+    internal static readonly Color Haupt = Color.FromArgb(30, 127, 214);
+    internal static readonly Color Gefahr = Color.FromArgb(255, 77, 109);
     private static readonly Color Akzent = Color.FromArgb(24, 200, 255);
 
     private Point zieh;
@@ -136,7 +136,7 @@ internal sealed class LanvedorDialog : Form
         KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape) { DialogResult = DialogResult.No; Close(); } };
     }
 
-    private static Button Knopf(string text, Color farbe, bool haupt)
+    internal static Button Knopf(string text, Color farbe, bool haupt)
     {
         var b = new Button
         {
