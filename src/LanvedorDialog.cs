@@ -11,7 +11,7 @@ internal sealed class LanvedorDialog : Form
     internal static readonly Color Hg = Color.FromArgb(7, 13, 22);
     internal static readonly Color Flaeche = Color.FromArgb(12, 22, 36);
     internal static readonly Color Flaeche2 = Color.FromArgb(19, 34, 58);
-    internal static readonly Color Linie = Color.FromArgb(31, 53, 84);
+    private static readonly Color Linie = Color.FromArgb(31, 53, 84);
     internal static readonly Color Text1 = Color.FromArgb(232, 241, 255);
     internal static readonly Color Text2 = Color.FromArgb(143, 166, 196);
     internal static readonly Color Haupt = Color.FromArgb(30, 127, 214);

@@ -27,7 +27,6 @@ internal static class Tray
         });
         menue.Items.Add(new ToolStripSeparator());
         menue.Items.Add(Programm.T("Beenden", "Quit"), null, (_, _) => Application.ExitThread());
-        foreach (ToolStripItem eintrag in menue.Items) eintrag.ForeColor = LanvedorDialog.Text1;
         symbol.DoubleClick += (_, _) => CloudFenster.Starten();
         // Meldung kommt aus Lauf's Threads, die Sprechblase gehört auf den UI-Thread.
         var ui = new WindowsFormsSynchronizationContext();

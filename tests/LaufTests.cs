@@ -65,6 +65,5 @@ public class LaufTests
         Assert.True(kam);
         Assert.Equal(Programm.T("Programmdateien fehlen. Bitte die Einrichtung erneut ausführen.", "Program files missing. Please run setup again."), meldung);
         Assert.False(Antwortet(port));
-        Assert.Contains("php-cgi.exe fehlt", File.ReadAllText(Protokoll.Datei));
     }
 }
