@@ -8,7 +8,7 @@ internal static class Protokoll
 {
     private static readonly object sperre = new object();
 
-    public static string Datei => Path.Combine(Konfig.Basisordner, "protokoll.log");
+    private static string Datei => Path.Combine(Konfig.Basisordner, "protokoll.log");
 
     public static void Schreiben(string text)
     {
