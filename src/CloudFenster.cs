@@ -57,9 +57,9 @@ internal sealed class CloudFenster : Form
         Resize += (_, _) =>
         {
             // The 6-px padding keeps a strip of the form itself around the WebView. Only that
-            // strip receives WM_NCHITTEST, so it is the resize border. When maximised there is no
-            // border, so the page fills the window.
-            Padding = WindowState == FormWindowState.Maximized ? Padding.Empty : new Padding(Rand);
+            // strip receives WM_NCHITTEST, so it is the resize border. When maximised or full screen
+            // there is no border, so the page fills the window.
+            Padding = WindowState == FormWindowState.Maximized || web.CoreWebView2?.ContainsFullScreenElement == true ? Padding.Empty : new Padding(Rand);
             // Tells the page about every size change, so its maximise or restore button matches
             // the window.
             ZustandMelden();

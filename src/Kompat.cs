@@ -31,7 +31,7 @@ internal static class Kompat
         p.Kill();
         foreach (int id in kinder)
         {
-            try { Process.GetProcessById(id).Kill(); } catch { }
+            try { using var kind = Process.GetProcessById(id); kind.Kill(); } catch { }
         }
     }
 

@@ -58,7 +58,7 @@ namespace SelteNor
                         si.WorkingDirectory = Path.Combine(k.Ordner, "app");
                         si.RedirectStandardOutput = true; si.RedirectStandardError = true;
                         umgebung(si);
-                        var p = Process.Start(si)!;
+                        using var p = Process.Start(si)!;
                         lock (sperre) laufende.Add(p);
                         p.OutputDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data) && name == "caddy") Protokoll.Schreiben(name + ": " + e.Data); };
                         p.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) Protokoll.Schreiben(name + ": " + e.Data); };
