@@ -27,7 +27,7 @@ internal sealed class CloudFenster : Form
     private readonly Microsoft.Web.WebView2.WinForms.WebView2 web = new()
     {
         Dock = DockStyle.Fill,
-        DefaultBackgroundColor = Color.FromArgb(7, 13, 22),
+        DefaultBackgroundColor = LanvedorDialog.Hg,
     };
 
     public CloudFenster(string adresse)
@@ -35,7 +35,7 @@ internal sealed class CloudFenster : Form
         this.adresse = adresse.TrimEnd('/') + "/";
         Text = "LANVEDOR Cloud";
         Icon = Programm.Symbol();
-        BackColor = Color.FromArgb(7, 13, 22);
+        BackColor = LanvedorDialog.Hg;
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.CenterScreen;
         MinimumSize = new Size(820, 560);

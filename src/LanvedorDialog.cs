@@ -16,7 +16,7 @@ internal sealed class LanvedorDialog : Form
     internal static readonly Color Text2 = Color.FromArgb(143, 166, 196);
     internal static readonly Color Haupt = Color.FromArgb(30, 127, 214);
     internal static readonly Color Gefahr = Color.FromArgb(255, 77, 109);
-    private static readonly Color Akzent = Color.FromArgb(24, 200, 255);
+    internal static readonly Color Akzent = Color.FromArgb(24, 200, 255);
 
     private Point zieh;
 

@@ -23,7 +23,7 @@ internal sealed class LanvedorMenueFarben : ProfessionalColorTable
     /// <summary>
     /// Highlighted items get the same accent border as a focused dialog button.
     /// </summary>
-    public override Color MenuItemBorder => Color.FromArgb(24, 200, 255);
+    public override Color MenuItemBorder => LanvedorDialog.Akzent;
     public override Color MenuItemSelected => Wahl;
     public override Color MenuItemSelectedGradientBegin => Wahl;
     public override Color MenuItemSelectedGradientEnd => Wahl;
