@@ -41,7 +41,7 @@ namespace SelteNor
                         ? new PrivateKeyFile(key)
                         : new PrivateKeyFile(key, z.Passwort);
                 }
-                catch (Renci.SshNet.Common.SshPassPhraseNullOrEmptyException)
+                catch (SshPassPhraseNullOrEmptyException)
                 {
                     throw new Exception(Programm.T(
                         "Der Schlüssel ist mit einem Kennwort geschützt. Bitte das Schlüssel-Kennwort ins Feld Passwort eintragen.",
@@ -158,7 +158,7 @@ namespace SelteNor
                 using var c = new SshClient(info);
                 Verbinden(c, info);
                 bool root = Lauf(c, "id -u") == "0";
-                bool sudoOhne = !root && Lauf(c, "sudo -n true 2>/dev/null && echo ja") == "ja";
+                bool sudoOhnePasswort = !root && Lauf(c, "sudo -n true 2>/dev/null && echo ja") == "ja";
                 string tmp = "/tmp/lanvedor-cloud-setup-" + Guid.NewGuid().ToString("N").Substring(0, 8);
                 Lauf(c, "mkdir -p " + tmp + " && chmod 700 " + tmp);
                 if (Lauf(c, "[ -d " + tmp + " ] && [ -w " + tmp + " ] && echo ja") != "ja")
@@ -174,7 +174,7 @@ namespace SelteNor
                     }
                     log(Programm.T("Paket hochgeladen und geprüft.", "Package uploaded and verified."));
                     schritt(45, Programm.T("Einrichten (PHP, Caddy, Zeitplan), kann einige Minuten dauern", "Installing (PHP, Caddy, schedule), may take a few minutes"));
-                    string praefix = root ? "" : sudoOhne ? "sudo -n " : "sudo -S -p '' ";
+                    string praefix = root ? "" : sudoOhnePasswort ? "sudo -n " : "sudo -S -p '' ";
                     string domain = SelteNor.Installieren.DomainPruefen(z.Domain);
                     string mail = SelteNor.Installieren.EmailPruefen(z.Email);
                     string opt = (z.Port > 0 ? $" --port {z.Port}" : "") + (domain.Length > 0 ? " --domain " + Q(domain) : "") + (mail.Length == 0 ? "" : " --email " + Q(mail));
@@ -182,7 +182,7 @@ namespace SelteNor
                     using var cmd = c.CreateCommand(befehl);
                     cmd.CommandTimeout = TimeSpan.FromMinutes(30);
                     var async = cmd.BeginExecute();
-                    if (!root && !sudoOhne)
+                    if (!root && !sudoOhnePasswort)
                         using (var stdin = cmd.CreateInputStream())
                         {
                             var pw = System.Text.Encoding.UTF8.GetBytes(z.Passwort + "\n");
